@@ -102,7 +102,6 @@ namespace UnityEngine
         {
             T component = new T();
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             Engine.components.Add(component);
             Engine.Call(component, "Awake");
@@ -211,7 +210,7 @@ namespace UnityEngine
         public static float Clamp01(float value) => Math.Max(0f, Math.Min(1f, value));
 
         /// Where value lies between a and b, from 0 to 1.
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+        public static float InverseLerp(float a, float b, float value) => Clamp01((value - a) / (b - a));
     }
 
     public enum LineTextureMode
