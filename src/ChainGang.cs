@@ -58,7 +58,7 @@ namespace ChainGang
         }
     }
 
-    [BepInPlugin("ror2.chaingang", "ChainGang", "1.0.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class ChainGangPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "ror2.chaingang";
