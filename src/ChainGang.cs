@@ -420,7 +420,7 @@ namespace ChainGang
 
             // Glows red once it only just blocks
             Color color = Color.Lerp(Color.white, new Color(1.0f, 0.35f, 0.3f),
-                Mathf.InverseLerp(ClotheslineRadius, 1.0f, ChainMath.Tension(distance, length)));
+                Mathf.InverseLerp(ChainMath.TautFraction, 1.0f, ChainMath.Tension(distance, length)));
 
             // The colour above is white up to a tension of 0.6 and full red at 1. At length 14, an
             // 11.2 m gap gives 0.8, which is halfway.
