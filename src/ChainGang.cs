@@ -587,11 +587,11 @@ namespace ChainGang
 
             // Front-loaded: the closer to the barrier, the stronger the pull - the game's
             // movement debt alone lets the player talk himself through to the end
-            float outward = Math.Max(0f, -separatingSpeed);
+            float approachSpeed = Math.Max(0f, -separatingSpeed);
             // The stiffness term shrinks as the players close in. Closing at 2 m/s halves it, and
             // closing at 4 m/s or faster leaves the 0.1 floor. The damping term only acts while
             // they separate.
-            float fade = Math.Max(MinRecoil, 1f - outward / RecoilFadeSpeed);
+            float fade = Math.Max(MinRecoil, 1f - approachSpeed / RecoilFadeSpeed);
 
             // Worked example at strength 1: an excess of 2 m with no relative motion gives 18 * 2
             // = 36 m/s². The same excess while separating at 10 m/s gives 36 + 50 = 86. The result
