@@ -46,7 +46,7 @@ namespace ChainGang
                 }
                 else
                 {
-                    // Slight smoothing: a single frame's jox may nudge the player for as long
+                    // Slight smoothing: a single frame's jolt may nudge the player for as long
                     velocity = Vector3.Lerp(velocity, (position - lastPosition) / deltaTime, 0.35f);
                 }
             }
